@@ -1,5 +1,4 @@
-// The start: does the loader's and the game's part on the stand-ins in stubs/, plays one snare
-// flea's life and prints what the plugin made after each step.
+// The start: the loader's and the game's part, printing what the plugin made after each step.
 using System;
 using System.Linq;
 using GameNetcodeStuff;
@@ -10,54 +9,44 @@ using UnityEngine;
 // The loader adds the plugin to a GameObject, which runs Awake.
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
-PlayerControllerB NewPlayer(string name, Vector3 head)
+PlayerControllerB NewPlayer(float x)
 {
-    PlayerControllerB player = new GameObject(name).AddComponent<PlayerControllerB>();
-    player.playerGlobalHead = new GameObject(name + " head").transform;
-    player.playerGlobalHead.SetPositionAndRotation(head, Quaternion.Euler(0f, 90f, 0f));
+    PlayerControllerB player = new GameObject().AddComponent<PlayerControllerB>();
+    player.playerGlobalHead = new GameObject().transform;
+    player.playerGlobalHead.position = new Vector3(x, 1.7f, 0f);
     return player;
 }
 
-PlayerControllerB local = NewPlayer("Local player", new Vector3(0f, 1.7f, 0f));
-PlayerControllerB other = NewPlayer("Other player", new Vector3(5f, 1.6f, 2f));
-GameNetworkManager.Instance = new GameObject("Network manager").AddComponent<GameNetworkManager>();
+PlayerControllerB local = NewPlayer(0f);
+PlayerControllerB other = NewPlayer(5f);
+GameNetworkManager.Instance = new GameObject().AddComponent<GameNetworkManager>();
 GameNetworkManager.Instance.localPlayerController = local;
 
-var fleaObject = new GameObject("Snare flea");
+CentipedeAI flea = new GameObject("Snare flea").AddComponent<CentipedeAI>();
 var container = new GameObject("Model container") { layer = 12 };
-container.transform.SetParent(fleaObject.transform, false);
+container.transform.SetParent(flea.transform, false);
 SkinnedMeshRenderer original = container.AddComponent<SkinnedMeshRenderer>();
 original.sharedMaterial = new Material(new Shader());
-CentipedeAI flea = fleaObject.AddComponent<CentipedeAI>();
 flea.modelContainer = container.transform;
-flea.creatureSFX = fleaObject.AddComponent<AudioSource>();
+flea.creatureSFX = flea.gameObject.AddComponent<AudioSource>();
 MeshRenderer model = null;
 
-void Frame(string step, bool alive = true)
+void Frame(string step)
 {
     GUI.drawn.Clear();
-    if (alive)
-    {
-        fleaObject.SendMessage("LateUpdate");
-        Event.current.type = EventType.Repaint;
-        fleaObject.SendMessage("OnGUI");
-    }
+    flea.gameObject.SendMessage("LateUpdate");
+    Event.current.type = EventType.Repaint;
+    flea.gameObject.SendMessage("OnGUI");
     model ??= container.transform.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault();
-    bool music = flea.GetComponentsInChildren<AudioSource>(true).Any(source => source.isPlaying);
+    string made = model == null ? "no Unikitty model" : $"{(model.GetComponent<MeshFilter>().sharedMesh == Plugin.Head ? "head" : "body")} mesh, "
+        + $"shown {model.enabled}, roll {model.transform.eulerAngles.z}, layer {model.gameObject.layer}, material destroyed {model.sharedMaterial == null}";
     bool black = GUI.drawn.Any(drawn => drawn.image == Texture2D.blackTexture && drawn.position == new Rect(0f, 0f, Screen.width, Screen.height));
-    if (model == null)
-    {
-        Console.WriteLine($"{step}: no Unikitty model, original hidden {original.forceRenderingOff}, music {music}");
-        return;
-    }
-    Mesh mesh = model.GetComponent<MeshFilter>().sharedMesh;
-    Console.WriteLine($"{step}: {(mesh == Plugin.Head ? "head" : "body")} mesh, shown {model.enabled}, at {model.transform.position}, "
-        + $"roll {model.transform.eulerAngles.z}, layer {model.gameObject.layer}, original hidden {original.forceRenderingOff}, "
-        + $"music {music}, black screen {black}, material destroyed {model.sharedMaterial == null}");
+    Console.WriteLine($"{step}: {made}, original hidden {original.forceRenderingOff}, "
+        + $"music {flea.GetComponentsInChildren<AudioSource>(true).Any(source => source.isPlaying)}, black screen {black}");
 }
 
 // The game's part: the flea's life, with its messages sent as the engine sends them.
-fleaObject.SendMessage("Start");
+flea.gameObject.SendMessage("Start");
 Frame("Start");
 flea.currentBehaviourStateIndex = 1;
 Traverse.Create(flea).Field("clingingToCeiling").SetValue(true);
@@ -73,5 +62,5 @@ flea.StopClingingToPlayer();
 Frame("Let go");
 flea.KillEnemy();
 Frame("Death");
-UnityEngine.Object.Destroy(fleaObject);
-Frame("Destroyed", false);
+UnityEngine.Object.Destroy(flea.gameObject);
+Frame("Destroyed");

@@ -9,12 +9,7 @@ namespace BepInEx;
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class BepInPlugin : Attribute
 {
-    public BepInPlugin(string GUID, string Name, string Version)
-    {
-        this.GUID = GUID;
-        this.Name = Name;
-        this.Version = Version;
-    }
+    public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name, this.Version) = (GUID, Name, Version);
 
     public string GUID { get; }
     public string Name { get; }

@@ -1,6 +1,5 @@
-// Stand-in for the game's snare flea, players and network manager: only the fields and methods that
-// the plugin reads or patches. A method changes at most the state its name says; NoInlining keeps
-// the ones the game calls directly patchable.
+// Stand-in for the game's snare flea, players and network manager: what the plugin reads or patches.
+// NoInlining keeps the methods that the game calls directly patchable.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -16,17 +15,11 @@ public class CentipedeAI : MonoBehaviour
     private bool clingingToCeiling;
 #pragma warning restore CS0414
 
-    private void Start()
-    {
-    }
+    private void Start() { }
 
-    private void LateUpdate()
-    {
-    }
+    private void LateUpdate() { }
 
-    private void OnDisable()
-    {
-    }
+    private void OnDisable() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void fallFromCeiling() => clingingToCeiling = false;

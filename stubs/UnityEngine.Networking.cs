@@ -12,12 +12,7 @@ public class UnityWebRequest : IDisposable
 
     internal UnityWebRequest(string uri) => this.uri = uri;
 
-    public enum Result
-    {
-        InProgress,
-        Success,
-        DataProcessingError
-    }
+    public enum Result { InProgress, Success, DataProcessingError }
 
     public Result result { get; private set; }
     public string error { get; private set; }
@@ -30,7 +25,7 @@ public class UnityWebRequest : IDisposable
             using var reader = new VorbisReader(new Uri(uri).LocalPath);
             var samples = new float[reader.TotalSamples * reader.Channels];
             reader.ReadSamples(samples, 0, samples.Length);
-            clip = new AudioClip { channels = reader.Channels, frequency = reader.SampleRate, samples = samples };
+            clip = new AudioClip { samples = samples };
             result = Result.Success;
         }
         catch (Exception exception)
@@ -41,9 +36,7 @@ public class UnityWebRequest : IDisposable
         return null;
     }
 
-    public void Dispose()
-    {
-    }
+    public void Dispose() { }
 }
 
 public static class UnityWebRequestMultimedia

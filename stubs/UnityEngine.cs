@@ -55,7 +55,6 @@ public class GameObject : Object
         return component;
     }
 
-    /// <summary>Calls the named message, public or not, on each component that has it.</summary>
     public void SendMessage(string methodName)
     {
         foreach (Component component in components.ToArray())
@@ -77,34 +76,19 @@ public class Component : Object
 
     public T GetComponent<T>() => gameObject.components.OfType<T>().FirstOrDefault();
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive)
-    {
-        return transform.Hierarchy().SelectMany(node => node.gameObject.components.OfType<T>()).ToArray();
-    }
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.Hierarchy().SelectMany(node => node.gameObject.components.OfType<T>()).ToArray();
 }
 
 public class Transform : Component
 {
     private readonly List<Transform> children = new();
-    public Vector3 localPosition;
-    // Rotations are kept in world space only.
+    // Each is kept as it was set; no parent's place or turn is added in.
+    public Vector3 position, localPosition;
     public Quaternion rotation;
 
-    public Transform parent { get; private set; }
     public Vector3 eulerAngles => rotation.eulerAngles;
 
-    public Vector3 position
-    {
-        get => parent == null ? localPosition : parent.position + localPosition;
-        set => localPosition = parent == null ? value : value - parent.position;
-    }
-
-    public void SetParent(Transform newParent, bool worldPositionStays)
-    {
-        parent?.children.Remove(this);
-        parent = newParent;
-        newParent.children.Add(this);
-    }
+    public void SetParent(Transform parent, bool worldPositionStays) => parent.children.Add(this);
 
     public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation)
     {
@@ -120,9 +104,7 @@ public class MonoBehaviour : Component
     // Runs the coroutine to its end at once.
     public void StartCoroutine(IEnumerator routine)
     {
-        while (routine.MoveNext())
-        {
-        }
+        while (routine.MoveNext()) { }
     }
 }
 
@@ -131,8 +113,6 @@ public record struct Vector2(float x, float y);
 public record struct Vector3(float x, float y, float z)
 {
     public static Vector3 zero => default;
-    public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-    public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
 }
 
 // Keeps the Euler angles it was made from; the plugin only builds and copies rotations.
@@ -150,30 +130,21 @@ public record struct Rect(float x, float y, float width, float height);
 
 public class Mesh : Object
 {
-    public Vector3[] vertices;
-    public Vector3[] normals;
+    public Vector3[] vertices, normals;
     public Vector2[] uv;
     public int[] triangles;
 
     // Nothing is drawn, so no bounds or tangents are kept.
-    public void RecalculateBounds()
-    {
-    }
+    public void RecalculateBounds() { }
 
-    public void RecalculateTangents()
-    {
-    }
+    public void RecalculateTangents() { }
 }
 
-public enum TextureFormat
-{
-    RGBA32
-}
+public enum TextureFormat { RGBA32 }
 
 public class Texture : Object
 {
-    public int width;
-    public int height;
+    public int width, height;
 }
 
 public class Texture2D : Texture
@@ -223,13 +194,9 @@ public class Material : Object
     // The stand-in's shaders have no named properties.
     public bool HasProperty(string name) => false;
 
-    public void SetTexture(string name, Texture value)
-    {
-    }
+    public void SetTexture(string name, Texture value) { }
 
-    public void SetFloat(string name, float value)
-    {
-    }
+    public void SetFloat(string name, float value) { }
 }
 
 public class Renderer : Component
@@ -239,47 +206,29 @@ public class Renderer : Component
     public Material sharedMaterial;
 }
 
-public class MeshRenderer : Renderer
-{
-}
+public class MeshRenderer : Renderer { }
 
-public class SkinnedMeshRenderer : Renderer
-{
-}
+public class SkinnedMeshRenderer : Renderer { }
 
 public class MeshFilter : Component
 {
     public Mesh sharedMesh;
 }
 
-public enum AudioType
-{
-    OGGVORBIS
-}
+public enum AudioType { OGGVORBIS }
 
-public enum AudioRolloffMode
-{
-    Logarithmic,
-    Linear
-}
+public enum AudioRolloffMode { Logarithmic, Linear }
 
 public class AudioClip : Object
 {
-    public int channels;
-    public int frequency;
     public float[] samples;
 }
 
 public class AudioSource : Component
 {
     public AudioClip clip;
-    public bool mute;
-    public bool loop;
-    public bool playOnAwake = true;
-    public float volume = 1f;
-    public float spatialBlend;
-    public float minDistance = 1f;
-    public float maxDistance = 500f;
+    public bool mute, loop, playOnAwake = true;
+    public float volume = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
     public AudioRolloffMode rolloffMode;
     public AudioMixerGroup outputAudioMixerGroup;
 
@@ -290,11 +239,7 @@ public class AudioSource : Component
     public void Stop() => isPlaying = false;
 }
 
-public enum EventType
-{
-    Repaint,
-    Layout
-}
+public enum EventType { Repaint, Layout }
 
 public class Event
 {
@@ -305,8 +250,7 @@ public class Event
 
 public static class Screen
 {
-    public static int width = 1920;
-    public static int height = 1080;
+    public static int width = 1920, height = 1080;
 }
 
 public static class GUI
