@@ -57,7 +57,8 @@ public class GameObject : Object
 
     public void SendMessage(string methodName)
     {
-        foreach (Component component in components.ToArray())
+        // As in the engine, a destroyed component gets no more messages.
+        foreach (Component component in components.Where(component => component != null).ToArray())
         {
             Call(component, methodName);
         }
