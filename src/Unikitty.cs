@@ -65,10 +65,10 @@ public sealed class Unikitty : MonoBehaviour
             // still decide the replacement's visibility below.
             renderer.forceRenderingOff = true;
         }
-        foreach (AudioSource source_ in flea.GetComponentsInChildren<AudioSource>(true))
+        foreach (AudioSource audioSource in flea.GetComponentsInChildren<AudioSource>(true))
         {
             // The music source is added later, so this loop never mutes it.
-            source_.mute = true;
+            audioSource.mute = true;
         }
         UpdatePose(false);
     }
@@ -98,10 +98,10 @@ public sealed class Unikitty : MonoBehaviour
 
         modelFilter.sharedMesh = Plugin.Model;
         replacement.transform.localPosition = Vector3.zero;
-        bool onCeiling_ = onCeiling && !ambushing && !flea.isEnemyDead;
+        bool upsideDown = onCeiling && !ambushing && !flea.isEnemyDead;
         float yaw = flea.transform.eulerAngles.y;
         // The 180 degree roll flips the model upside down while it hangs from the ceiling.
-        replacement.transform.rotation = Quaternion.Euler(0f, yaw, onCeiling_ ? 180f : 0f);
+        replacement.transform.rotation = Quaternion.Euler(0f, yaw, upsideDown ? 180f : 0f);
         replacement.gameObject.layer = originalRenderers[0].gameObject.layer;
         // Follows the originals, so the replacement hides whenever the game hides the flea.
         replacement.enabled = originalRenderers.Any(renderer => renderer.enabled && renderer.gameObject.activeInHierarchy);
