@@ -1,7 +1,6 @@
 using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace UnikittySnareFlea;
 
